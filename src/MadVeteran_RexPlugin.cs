@@ -356,8 +356,7 @@ namespace MadVeteran_Rex
         /// </summary>
         private static GameObject GetChildGameObject(GameObject fromGameObject, string withName)
         {
-            Transform[] array = fromGameObject.GetComponentsInChildren<Transform>();
-            foreach (Transform transform in array)
+            foreach (Transform transform in fromGameObject.GetComponentsInChildren<Transform>())
             {
                 if (transform.name.StartsWith(withName))
                 {
